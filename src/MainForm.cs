@@ -277,6 +277,7 @@ namespace LorbeVik
             mainSplit.Panel2Collapsed = true;
 
             Controls.Add(mainSplit);
+            Controls.Add(BuildQuickToolStrip());
             Controls.Add(titleBar);
             Controls.Add(statusStrip);
             MainMenuStrip = menuStrip;

@@ -82,6 +82,15 @@ public partial class DarkAcrobatRenderer : ToolStripProfessionalRenderer {
     public DarkAcrobatRenderer() : this(true) { }
 
     /// <summary>
+    /// Hands the base renderer the colour table of the chosen scheme and keeps the scheme for the
+    /// text colours.
+    /// </summary>
+    public DarkAcrobatRenderer(bool isDark)
+        : base(isDark ? (ProfessionalColorTable)new DarkAcrobatColorTable() : new LightAcrobatColorTable()) {
+        _isDark = isDark;
+    }
+
+    /// <summary>
     /// Picks text colour from _isDark and the item's Enabled state. The shown code only sets
     /// _isDark through the constructor chain, so the scheme is fixed when the renderer is built.
     /// </summary>
