@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -186,7 +185,7 @@ namespace LorbeVik
             string baseName = Path.GetFileNameWithoutExtension(pdfPath);
             Dictionary<string, string> res = new Dictionary<string, string>
             {
-                { "verify_code", verifyCode }, { "verify_url", verifyUrl }, { "sha256", sha },
+                { "verify_code", verifyCode }, { "verify_url", verifyUrl },
                 { "p7s_file", pdfPath + ".p7s" },
                 { "manifest_pdf", Path.Combine(dir, baseName + "_manifesto.pdf") },
                 { "signed_pdf", Path.Combine(dir, baseName + "_assinado.pdf") }

@@ -102,7 +102,6 @@ namespace Microsoft.Web.WebView2.Core
         public void Navigate(string uri)
         {
             Source = uri;
-            document = null;
             host.Invalidate();
             Post(new Dictionary<string, object> { { "type", "studio_ready" } });
         }
@@ -110,7 +109,7 @@ namespace Microsoft.Web.WebView2.Core
         public Task<string> ExecuteScriptAsync(string javaScript)
         {
             Console.WriteLine("[estúdio] " + javaScript);
-            LastScript = javaScript;
+            LastScript = javaScript.Length > 400 ? javaScript.Substring(0, 400) + "…" : javaScript;
             JavaScriptSerializer ser = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
 
             Match open = Regex.Match(javaScript, @"desktopOpenPdfBase64\((""(?:[^""\\]|\\.)*"")\s*,\s*(""(?:[^""\\]|\\.)*"")\)");
