@@ -336,7 +336,7 @@ namespace LorbeVik
             {
                 g.SmoothingMode = SmoothingMode.AntiAlias;
                 g.Clear(Color.White);
-                g.FillRectangle(new SolidBrush(Color.FromArgb(11, 18, 34)), 0, 0, W, 130);
+                using (SolidBrush band = new SolidBrush(Color.FromArgb(11, 18, 34))) g.FillRectangle(band, 0, 0, W, 130);
                 g.DrawString("MANIFESTO DE ASSINATURA DIGITAL", title, Brushes.White, 80, 45);
                 float y = 180;
                 foreach (string line in lines)
