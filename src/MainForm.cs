@@ -351,7 +351,7 @@ namespace LorbeVik
         {
             if (m.Msg == 0x0084 && WindowState == FormWindowState.Normal)
             {
-                Point screenPoint = this.PointToClient(new Point(m.LParam.ToInt32() & 0xFFFF, (m.LParam.ToInt32() >> 16) & 0xFFFF));
+                Point screenPoint = this.PointToClient(new Point((short)(m.LParam.ToInt32() & 0xFFFF), (short)((m.LParam.ToInt32() >> 16) & 0xFFFF)));
                 int border = 6;
                 bool left = screenPoint.X < border;
                 bool right = screenPoint.X >= this.ClientSize.Width - border;
@@ -462,7 +462,7 @@ namespace LorbeVik
             mnuView.DropDownItems.Add(MakeMenuItem("Visão em Grade de Páginas", Keys.None, delegate { ExecStudio("acroSwitchRibbon('organize'); toggleGridView();"); }));
             mnuView.DropDownItems.Add(new ToolStripSeparator());
             menuToggleRightPane = MakeMenuItem("Painel Assinatura ICP-Brasil & Auditoria", Keys.F8, delegate { ToggleRightPane(); });
-            menuToggleRightPane.Checked = true;
+            menuToggleRightPane.Checked = false;
             mnuView.DropDownItems.Add(menuToggleRightPane);
             mnuView.DropDownItems.Add(MakeMenuItem("Abrir Estúdio no Navegador Externo", Keys.None, delegate { OpenWebStudioExternal(); }));
             strip.Items.Add(mnuView);
@@ -577,7 +577,7 @@ namespace LorbeVik
             btnQuickToggleIcp = new ToolStripButton("◧ Painel ICP")
             {
                 Alignment = ToolStripItemAlignment.Right,
-                Checked = true,
+                Checked = false,
                 CheckOnClick = false,
                 BackColor = Color.FromArgb(30, 41, 59),
                 ForeColor = Color.White,
@@ -727,6 +727,7 @@ namespace LorbeVik
                 {
                     mainSplit.Panel2Collapsed = false;
                     if (menuToggleRightPane != null) menuToggleRightPane.Checked = true;
+                    if (btnQuickToggleIcp != null) btnQuickToggleIcp.Checked = true;
                     if (!string.IsNullOrEmpty(activeLocalPdfPath) && File.Exists(activeLocalPdfPath))
                     {
                         ExecuteLocalIcpSignature(activeLocalPdfPath);
