@@ -725,9 +725,7 @@ namespace LorbeVik
                 }
                 else if (type == "open_windows_cert_sign")
                 {
-                    mainSplit.Panel2Collapsed = false;
-                    if (menuToggleRightPane != null) menuToggleRightPane.Checked = true;
-                    if (btnQuickToggleIcp != null) btnQuickToggleIcp.Checked = true;
+                    if (mainSplit.Panel2Collapsed) ToggleRightPane();
                     if (!string.IsNullOrEmpty(activeLocalPdfPath) && File.Exists(activeLocalPdfPath))
                     {
                         ExecuteLocalIcpSignature(activeLocalPdfPath);
