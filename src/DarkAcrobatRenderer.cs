@@ -1,11 +1,5 @@
-using System.IO.Compression;
 using System.Windows.Forms;
 using System.Drawing;
-using System.Web.Script.Serialization;
-using Microsoft.Win32;
-using System.Security.Cryptography.X509Certificates;
-using Microsoft.Web.WebView2.Core;
-using Microsoft.Web.WebView2.WinForms;
 
 namespace LorbeVik {
 /// <summary>
@@ -91,8 +85,8 @@ public partial class DarkAcrobatRenderer : ToolStripProfessionalRenderer {
     }
 
     /// <summary>
-    /// Picks text colour from _isDark and the item's Enabled state. The shown code only sets
-    /// _isDark through the constructor chain, so the scheme is fixed when the renderer is built.
+    /// Picks text colour from _isDark and the item's Enabled state. Only the constructors set
+    /// _isDark, so the scheme is fixed when the renderer is built.
     /// </summary>
     protected override void OnRenderItemText(ToolStripItemTextRenderEventArgs e) {
         if (_isDark) {
