@@ -172,7 +172,7 @@ namespace LorbeVik
             lblBrandSub.MouseDown += dragHandler;
             lblHeaderDoc.MouseDown += dragHandler;
 
-            // 2. Acrobat Bottom Status Bar
+            // Acrobat Bottom Status Bar
             statusStrip = new StatusStrip
             {
                 BackColor = Color.FromArgb(11, 18, 34),
@@ -199,7 +199,7 @@ namespace LorbeVik
             statusStrip.Items.Add(new ToolStripSeparator());
             statusStrip.Items.Add(statusSysLbl);
 
-            // 3. Main Split Container
+            // Main Split Container
             mainSplit = new SplitContainer
             {
                 Dock = DockStyle.Fill,
@@ -233,13 +233,13 @@ namespace LorbeVik
             AddPanelLabel(rightScroll, "Certificado Windows (CurrentUser\\My):", 12, y, Color.FromArgb(203, 213, 225), false); y += 20;
             cmbCerts = new ComboBox { Location = new Point(12, y), Width = 266, DropDownStyle = ComboBoxStyle.DropDownList, BackColor = Color.FromArgb(17, 28, 45), ForeColor = Color.White };
             rightScroll.Controls.Add(cmbCerts);
-            Button btnR = MakeDockBtn(rightScroll, "Ler", 284, y - 1, 64, 26, Color.FromArgb(30, 41, 59)); btnR.Click += delegate { RefreshCerts(); }; y += 32;
+            Button btnRefreshCerts = MakeDockBtn(rightScroll, "Ler", 284, y - 1, 64, 26, Color.FromArgb(30, 41, 59)); btnRefreshCerts.Click += delegate { RefreshCerts(); }; y += 32;
 
             AddPanelLabel(rightScroll, "Ou Arquivo .PFX (A1) + Senha:", 12, y, Color.FromArgb(203, 213, 225), false); y += 20;
             txtPfxPath = AddPanelTextBox(rightScroll, "", 12, y, 150);
             txtPfxPass = AddPanelTextBox(rightScroll, "", 168, y, 72); txtPfxPass.UseSystemPasswordChar = true;
-            Button btnB1 = MakeDockBtn(rightScroll, ".PFX", 246, y - 1, 48, 25, Color.FromArgb(30, 41, 59)); btnB1.Click += delegate { PickPfx(); };
-            Button btnB2 = MakeDockBtn(rightScroll, "Abrir", 298, y - 1, 50, 25, Color.FromArgb(30, 41, 59)); btnB2.Click += delegate { LoadPfxCert(); }; y += 30;
+            Button btnPickPfx = MakeDockBtn(rightScroll, ".PFX", 246, y - 1, 48, 25, Color.FromArgb(30, 41, 59)); btnPickPfx.Click += delegate { PickPfx(); };
+            Button btnLoadPfx = MakeDockBtn(rightScroll, "Abrir", 298, y - 1, 50, 25, Color.FromArgb(30, 41, 59)); btnLoadPfx.Click += delegate { LoadPfxCert(); }; y += 30;
 
             AddPanelLabel(rightScroll, "Signatário (se sem token) / CPF-CNPJ:", 12, y, Color.FromArgb(203, 213, 225), false); y += 20;
             txtFallbackName = AddPanelTextBox(rightScroll, Environment.UserName, 12, y, 200);
@@ -256,11 +256,11 @@ namespace LorbeVik
             AddPanelLabel(rightScroll, "Endpoint API:", 12, y, Color.FromArgb(203, 213, 225), false);
             txtApi = AddPanelTextBox(rightScroll, cfg.api_url, 105, y - 2, 243); y += 30;
 
-            Button btnSC = MakeDockBtn(rightScroll, "Salvar Config", 12, y, 110, 28, Color.FromArgb(30, 41, 59)); btnSC.Click += delegate { SaveUiConfig(); LoadStudioUrl(); };
-            Button btnIC = MakeDockBtn(rightScroll, "Instalar Win", 126, y, 110, 28, Color.FromArgb(37, 99, 235)); btnIC.Click += delegate {
+            Button btnSaveConfig = MakeDockBtn(rightScroll, "Salvar Config", 12, y, 110, 28, Color.FromArgb(30, 41, 59)); btnSaveConfig.Click += delegate { SaveUiConfig(); LoadStudioUrl(); };
+            Button btnInstall = MakeDockBtn(rightScroll, "Instalar Win", 126, y, 110, 28, Color.FromArgb(37, 99, 235)); btnInstall.Click += delegate {
                 try { Program.Install(txtToken.Text, txtApi.Text, false); UpdateSysStatus(); } catch (Exception ex) { MessageBox.Show(ex.Message); }
             };
-            Button btnRC = MakeDockBtn(rightScroll, "Remover", 240, y, 108, 28, Color.FromArgb(153, 27, 27)); btnRC.Click += delegate {
+            Button btnUninstall = MakeDockBtn(rightScroll, "Remover", 240, y, 108, 28, Color.FromArgb(153, 27, 27)); btnUninstall.Click += delegate {
                 try { Program.Uninstall(false); UpdateSysStatus(); } catch (Exception ex) { MessageBox.Show(ex.Message); }
             };
             y += 34;
@@ -405,8 +405,7 @@ namespace LorbeVik
             lblEnginePill.BackColor = dark ? Color.FromArgb(13, 42, 46) : Color.FromArgb(209, 250, 229);
             lblEnginePill.ForeColor = dark ? Color.FromArgb(52, 211, 153) : Color.FromArgb(5, 150, 105);
 
-            Button[] titleButtons = new Button[] { btnWinMin, btnWinMax, btnWinClose };
-            foreach (Button btn in titleButtons)
+            foreach (Button btn in new[] { btnWinMin, btnWinMax, btnWinClose })
             {
                 btn.ForeColor = colorMuted;
                 if (btn != btnWinClose) btn.FlatAppearance.MouseOverBackColor = dark ? Color.FromArgb(23, 37, 66) : Color.FromArgb(226, 232, 240);
@@ -806,8 +805,7 @@ namespace LorbeVik
         {
             try
             {
-                byte[] data = File.ReadAllBytes(path);
-                string b64 = Convert.ToBase64String(data);
+                string b64 = Convert.ToBase64String(File.ReadAllBytes(path));
 
                 JavaScriptSerializer ser = new JavaScriptSerializer();
                 ser.MaxJsonLength = int.MaxValue;
