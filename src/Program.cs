@@ -386,8 +386,7 @@ namespace LorbeVik
 
             string source = AppDomain.CurrentDomain.BaseDirectory;
             string target = InstallDir;
-            string[] files = Directory.GetFiles(source, "*", SearchOption.AllDirectories);
-            foreach (string file in files)
+            foreach (string file in Directory.GetFiles(source, "*", SearchOption.AllDirectories))
             {
                 string dest = Path.Combine(target, file.Substring(source.Length).TrimStart(Path.DirectorySeparatorChar));
                 Directory.CreateDirectory(Path.GetDirectoryName(dest));
